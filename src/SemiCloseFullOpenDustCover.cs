@@ -167,7 +167,7 @@ public class SemiCloseFullOpenDustCover : FVRInteractiveObject
         {
             return false;
         }
-        if (m_isOpen && PopOpenOnBoltMove && Weapon != null && Weapon.Bolt != null && Weapon.Bolt.CurPos != SemiCloseFullOpenBoltHandle.HandlePos.Forward)
+        if (m_isOpen && PopOpenOnBoltMove && Weapon != null && Weapon.Bolt != null && Weapon.Bolt.CurPos != SemiCloseFullOpenBolt.BoltPos.Forward)
         {
             return false;
         }
@@ -209,7 +209,7 @@ public class SemiCloseFullOpenDustCover : FVRInteractiveObject
 
             // Bolt movement pops the cover open with sound. Because of the block in Close, the
             // cover then stays open until the bolt returns to Forward.
-            if (PopOpenOnBoltMove && !m_isOpen && Weapon.Bolt != null && Weapon.Bolt.CurPos != SemiCloseFullOpenBoltHandle.HandlePos.Forward)
+            if (PopOpenOnBoltMove && !m_isOpen && Weapon.Bolt != null && Weapon.Bolt.CurPos != SemiCloseFullOpenBolt.BoltPos.Forward)
             {
                 Open(true);
             }
@@ -342,7 +342,7 @@ public class SemiCloseFullOpenDustCover : FVRInteractiveObject
             return;
         }
 
-        if (PopOpenOnBoltMove && Weapon != null && Weapon.Bolt != null && Weapon.Bolt.CurPos != SemiCloseFullOpenBoltHandle.HandlePos.Forward)
+        if (PopOpenOnBoltMove && Weapon != null && Weapon.Bolt != null && Weapon.Bolt.CurPos != SemiCloseFullOpenBolt.BoltPos.Forward)
         {
             if (EnableDebugLogging)
             {
