@@ -221,6 +221,17 @@ namespace FistVR
         public int NumProjectiles = 1;
         public float ProjectileSpread;
         public FVRFireArmChamber HoveredOverChamber;
+
+        // Not the game's: a round object of a type and class, standing in for its round prefabs.
+        internal static FVRFireArmRound StandInCreate(FireArmRoundType type, FireArmRoundClass roundClass)
+        {
+            GameObject go = new GameObject("Round_" + type + "_" + roundClass);
+            go.SetActive(false);
+            FVRFireArmRound round = go.AddComponent<FVRFireArmRound>();
+            round.RoundType = type;
+            round.RoundClass = roundClass;
+            return round;
+        }
     }
 
     public class FVRFireArmChamber : FVRInteractiveObject
@@ -249,12 +260,7 @@ namespace FistVR
         // A stand-in for the game's round lookup by class: a new round object of this chamber's type.
         public void Autochamber(FireArmRoundClass roundClass)
         {
-            GameObject go = new GameObject("Round_" + RoundType + "_" + roundClass);
-            go.SetActive(false);
-            FVRFireArmRound round = go.AddComponent<FVRFireArmRound>();
-            round.RoundType = RoundType;
-            round.RoundClass = roundClass;
-            SetRound(round);
+            SetRound(FVRFireArmRound.StandInCreate(RoundType, roundClass));
         }
 
         public bool Fire()
@@ -335,12 +341,7 @@ namespace FistVR
             if (m_numRounds <= 0) return null;
             FireArmRoundClass rc = LoadedRounds != null && m_numRounds - 1 < LoadedRounds.Length && LoadedRounds[m_numRounds - 1] != null ? LoadedRounds[m_numRounds - 1].LR_Class : FireArmRoundClass.FMJ;
             RemoveRound();
-            GameObject go = new GameObject("Round_" + RoundType + "_" + rc);
-            go.SetActive(false);
-            FVRFireArmRound round = go.AddComponent<FVRFireArmRound>();
-            round.RoundType = RoundType;
-            round.RoundClass = rc;
-            return go;
+            return FVRFireArmRound.StandInCreate(RoundType, rc).gameObject;
         }
     }
 
