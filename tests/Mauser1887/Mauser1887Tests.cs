@@ -18,7 +18,7 @@ public class Mauser1887Tests : HostTest
     private FVRViveHand m_otherHand;
 
     // The rifle at the origin: a five-round tube, the spoon path from (0,0,0) down to (0,-0.04,0).
-    private void Build(int rounds, bool configure = true)
+    private void Build(int rounds, bool configure = true, bool chambered = false)
     {
         GameObject gun = Make("Rifle");
         m_rifle = gun.AddComponent<BoltActionRifle>();
@@ -58,6 +58,7 @@ public class Mauser1887Tests : HostTest
         m_gunHand = Hand("GunHand");
         m_otherHand = Hand("OtherHand");
         m_gunHand.OtherHand = m_otherHand;
+        if (chambered) m_chamber.SetRound(Round(FireArmRoundType.a11mmMauser));
         Activate(m_rifle);
     }
 
@@ -142,8 +143,7 @@ public class Mauser1887Tests : HostTest
     [Fact]
     public void TubeLoadTriggerIsOnOnlyWithBoltOpenSpoonDownNoExtractedRoundAndRoomInTheTube()
     {
-        Build(2);
-        m_chamber.SetRound(Round(FireArmRoundType.a11mmMauser));
+        Build(2, chambered: true);
         Bolt(HState.Mid, 0.8f, 2);
         Assert.True(m_trigger.activeSelf);
 
@@ -174,8 +174,7 @@ public class Mauser1887Tests : HostTest
     [Fact]
     public void CutOffKeepsTheSpoonDownUngrabbableAndClearsItsLatch()
     {
-        Build(2);
-        m_chamber.SetRound(Round(FireArmRoundType.a11mmMauser));
+        Build(2, chambered: true);
         m_tube.IsExtractable = false;
         Bolt(HState.Rear, 1f, 10);
         Assert.Equal(1f, Depth, 0.01);
@@ -202,8 +201,7 @@ public class Mauser1887Tests : HostTest
     [Fact]
     public void RoundAddedToTheTubeCuesBothHandsAndHoldsTheSpoonDown()
     {
-        Build(2);
-        m_chamber.SetRound(Round(FireArmRoundType.a11mmMauser));
+        Build(2, chambered: true);
         Grab(m_gunHand, m_rifle);
         Bolt(HState.Rear, 1f, 10);
         Assert.Equal(0f, Depth, 0.01);
@@ -259,8 +257,7 @@ public class Mauser1887Tests : HostTest
     [Fact]
     public void TopRoundSlidesOntoTheLoweredSpoonAndHidesWhenTheChamberIsFilled()
     {
-        Build(2);
-        m_chamber.SetRound(Round(FireArmRoundType.a11mmMauser));
+        Build(2, chambered: true);
         Bolt(HState.Rear, 1f, 12);
         Assert.Equal(0f, Depth, 0.01);
         Assert.False(SpoonRoundShown);
