@@ -1068,9 +1068,9 @@ public class SemiCloseFullOpenWeapon : FVRFireArm
             Bolt.UpdateBolt();
         }
 
-        // After the bolt has moved, a reciprocating handle that is not held follows the bolt's
-        // rear-to-fore position.
-        if (HasHandle && Handle != null && Bolt != null && Handle.IsReciprocating && !Handle.IsHeld)
+        // After the bolt has moved, a reciprocating handle that is neither held nor caught in its
+        // notch follows the bolt's rear-to-fore position.
+        if (HasHandle && Handle != null && Bolt != null && Handle.IsReciprocating && !Handle.ShouldControlBolt())
         {
             Handle.SyncReciprocatingPosition(Bolt.GetBoltLerpBetweenRearAndFore());
         }

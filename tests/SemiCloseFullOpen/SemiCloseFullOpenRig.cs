@@ -24,9 +24,15 @@ public abstract class SemiCloseFullOpenRig : HostTest
 
     /// <summary>
     /// A bolt on an open sear starts at the lock point with an empty chamber; a closed bolt starts
-    /// forward with a round chambered and the hammer cocked. A null magazine leaves the well empty.
+    /// forward, and when ready with a round chambered and the hammer cocked. A null magazine leaves
+    /// the well empty.
     /// </summary>
     protected void Build(int? magRounds, Action wire, params SemiCloseFullOpenWeapon.FireSelectorMode[] modes)
+    {
+        Build(magRounds, true, wire, modes);
+    }
+
+    protected void Build(int? magRounds, bool ready, Action wire, params SemiCloseFullOpenWeapon.FireSelectorMode[] modes)
     {
         GameObject gun = Make("Rifle");
         W = gun.AddComponent<SemiCloseFullOpenWeapon>();
@@ -57,7 +63,7 @@ public abstract class SemiCloseFullOpenRig : HostTest
             M.m_numRounds = magRounds.Value;
             W.LoadMag(M);
         }
-        if (!open)
+        if (!open && ready)
         {
             C.Autochamber(FireArmRoundClass.FMJ);
             W.CockHammer();
