@@ -25,9 +25,10 @@ public class ClipRemovalTests : ClosedBoltTest
     [InlineData(5, 3.0f, false)]
     public void HandPushOntoClipEjectsAtThresholdAndPinsBoltBelowIt(int rounds, float threshold, bool byHandle)
     {
-        Rig(rounds, -0.01f);
+        Rig(rounds, -0.05f);
         FVRViveHand hand = Hand();
         Grab(hand, byHandle ? (FVRInteractiveObject)Handle : Bolt);
+        MoveBolt(-0.01f);
         hand.Input.VelLinearWorld = new Vector3(0f, 0f, threshold - 0.01f);
         Frames();
         Assert.Equal(LockZ, Bolt.transform.localPosition.z);

@@ -31,6 +31,7 @@ public class QuickboltTests : ClosedBoltTest
     public void AltHandButtonMovesGunHandOntoBoltAndBackAfterBoltCycles()
     {
         Rig();
+        m_gunHand.Input.TriggerFloat = 0.3f; // finger resting on the trigger, not pressed
         PressBY();
         Assert.Same(Bolt, m_gunHand.CurrentInteractable);
         Assert.Same(m_gunHand, Bolt.m_hand);
