@@ -239,9 +239,12 @@ public class MannlicherExtensionTests : HostTest
         Bolt(HState.Rear);
         Extracted(true);
         Press(streamlined);
-        Assert.Same(clip, m_gun.Magazine); // neither short of Rear nor with a round extracted
-
         Extracted(false);
+        m_hand.Input.TouchpadDown = true;
+        m_hand.Input.TouchpadAxes = Vector2.right;
+        Frames();
+        Assert.Same(clip, m_gun.Magazine); // not short of Rear, with a round extracted, or by a sideways touchpad click
+
         Press(streamlined);
         Assert.Null(m_gun.Magazine);
         Near(m_ext.UpwardMagEjection.position, clip.transform.position);
