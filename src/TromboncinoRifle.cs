@@ -1026,7 +1026,7 @@ public class TromboncinoRifle : BoltActionRifle
 			}
 			else if (m_carcanoBolt != null && !m_carcanoBolt.IsBoltMounted)
 			{
-				component.SetVaultBoltLocation("Carcano");
+				component.SetVaultBoltLocation("None");
 			}
 
 			if (m_isTromboncinoCocked)
