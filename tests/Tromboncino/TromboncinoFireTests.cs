@@ -10,8 +10,7 @@ public class TromboncinoFireTests : TromboncinoTest
         Build();
         FVRViveHand hand = ArmSide();
         Load(Rifle.GrenadeChamber, "GrenadeRound", 2);
-        Squeeze(hand, 0f);
-        Squeeze(hand, 1f);
+        Pull(hand);
 
         Assert.False(Rifle.IsTromboncinoCocked);
         Assert.True(Rifle.PropellantChamber.IsSpent);
@@ -27,14 +26,12 @@ public class TromboncinoFireTests : TromboncinoTest
         Build();
         FVRViveHand hand = ArmSide();
         Rifle.m_fireSelectorMode = 1;
-        Squeeze(hand, 0f);
-        Squeeze(hand, 1f);
+        Pull(hand);
         Assert.True(Rifle.IsTromboncinoCocked);
         Assert.Equal(0, Count("HammerHit"));
 
         Rifle.m_fireSelectorMode = 0;
-        Squeeze(hand, 0f);
-        Squeeze(hand, 1f);
+        Pull(hand);
         Assert.False(Rifle.IsTromboncinoCocked);
         Assert.True(Rifle.PropellantChamber.IsSpent);
         Assert.Equal(1, Count("[sound] shot Vent"));
@@ -50,8 +47,7 @@ public class TromboncinoFireTests : TromboncinoTest
         Load(Rifle.Chamber, "Carcano");
         FVRViveHand gunHand = Hand("GunHand"), boltHand = Hand("BoltHand");
         Grab(gunHand, Rifle);
-        Squeeze(gunHand, 0f);
-        Squeeze(gunHand, 1f);
+        Pull(gunHand);
         Assert.Equal(1, Count("[shot] Tromboncino fires"));
 
         // With the rifle's trigger held, 0.02 past the rear point releases the bolt (hard tug 0.14).
@@ -65,8 +61,7 @@ public class TromboncinoFireTests : TromboncinoTest
         Load(Rifle.Chamber, "Carcano");
         Frames(3);
         Assert.Equal(1, Count("[shot] Tromboncino fires"));
-        Squeeze(gunHand, 0f);
-        Squeeze(gunHand, 1f);
+        Pull(gunHand);
         Assert.Equal(2, Count("[shot] Tromboncino fires"));
     }
 }

@@ -111,6 +111,13 @@ public abstract class TromboncinoTest : HostTest
         Frames();
     }
 
+    /// <summary>Lets the trigger go, then pulls it through.</summary>
+    protected static void Pull(FVRViveHand hand)
+    {
+        Squeeze(hand, 0f);
+        Squeeze(hand, 1f);
+    }
+
     protected static void Move(FVRViveHand hand, float x, float y, float z)
     {
         hand.Input.Pos = new Vector3(x, y, z);
