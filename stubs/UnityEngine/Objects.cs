@@ -585,11 +585,12 @@ namespace UnityEngine
             return dst;
         }
 
+        // Public fields are copied, as the engine copies serialized ones; private state starts fresh.
         private static void CopyFields(Object from, Object to, Dictionary<Object, Object> map)
         {
             for (Type t = from.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
             {
-                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsInitOnly) continue;
                     f.SetValue(to, Remap(f.GetValue(from), map));
