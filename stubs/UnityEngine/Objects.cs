@@ -550,7 +550,7 @@ namespace UnityEngine
                 copy.transform.position = pos;
                 copy.transform.rotation = rot;
             }
-            if (copy.activeInHierarchy) Activate(copy);
+            copy.SetActive(src.activeSelf);
             return asComp != null ? map[asComp] : copy;
         }
 
@@ -582,7 +582,6 @@ namespace UnityEngine
                 child.transform.SetParent(dst.transform, false);
                 child.SetActive(src.transform.GetChild(i).gameObject.activeSelf);
             }
-            dst.SetActive(src.activeSelf);
             return dst;
         }
 
