@@ -11,11 +11,14 @@ public class FlintlockPanTests : FlintlockTest
         Build(1, 2);
         foreach (StreamlinedFlintlockBarrel b in Pan.Barrels) Grains(b, 5);
         Grains(Pan, 3);
+        Shoot();
+        Assert.Equal(0, Snd("FlashpanIgnite") + Snd("Spark"));
         Frizzen.SimpleInteraction(Hand("Off"));
         Assert.Equal(FState.Down, Pan.FrizenState);
 
         Shoot(4);
         Assert.Equal(1, Snd("FlashpanIgnite"));
+        Assert.Equal(1, Snd("Spark"));
         Assert.InRange(Pan.GetPanContents(), 1f, 2.9f);
         Assert.All(Pan.Barrels, b => Assert.Equal(5, b.GetPowderAmount()));
         Frames(20);
