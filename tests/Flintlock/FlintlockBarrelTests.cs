@@ -10,8 +10,7 @@ public class FlintlockBarrelTests : FlintlockTest
     {
         Build();
         Frames();
-        Grains(Barrel, 3);
-        Touch(Barrel, Prop("flintlock_shot"));
+        Load(3);
         Assert.Equal(3, Barrel.GetPowderAmount());
         Assert.Equal(1, Barrel.GetLoadedProjectiles());
         FlintlockPaperCartridge paper = Prop<FlintlockPaperCartridge>();
@@ -75,14 +74,21 @@ public class FlintlockBarrelTests : FlintlockTest
         paper.CState = FlintlockPaperCartridge.CartridgeState.Torn;
         paper.numPowderChunksLeft = 2;
         Touch(Barrel, paper);
+        Barrel.MuzzleEffects = new[] { new MuzzleEffect { Entry = MuzzleEffectEntry.Smoke_Flintlock, Size = MuzzleEffectSize.Standard } };
+        Barrel.MuzzleOverFireSystem = Part<ParticleSystem>("OverFire", Gun.transform);
+        Barrel.IgniteProjectile_NotVisible = Make("Jet");
+        Barrel.IgniteProjectile_NotVisible.AddComponent<BallisticProjectile>();
 
         Shoot(3);
         Assert.Equal(0, Count("[projectile]"));
         Frames(4);
         Assert.Equal(new[] { 225f }, Read("Ball(Clone) fired at "));
-        Assert.Equal(1, Count("from (0.00, 0.00, 1.00)"));
+        Assert.Equal(5, Count("from (0.00, 0.00, 1.00)"));
         Assert.Equal(0.3f + 2.2f * 2f / 60f, Read("profile default x")[0], 4);
         Assert.Equal(1, Count("gunshot tail 4"));
+        Assert.Equal(1, Count("Smoke_Flintlock_Standard(Clone) emits 2 at (0.00, 0.00, 1.00)"));
+        Assert.Equal(1, Count("OverFire emits 4"));
+        Assert.Equal(4, Count("Jet(Clone) fired at 300"));
         Assert.Equal(0, Barrel.GetPowderAmount());
         Assert.Equal(0, Barrel.GetLoadedProjectiles());
         Assert.True(Gun.IsHeld);
@@ -100,8 +106,7 @@ public class FlintlockBarrelTests : FlintlockTest
         Barrel.RequireTampToFire = rule == "tamp";
         Barrel.EnableSquibCheck = rule == "powder";
         if (rule == "min") Barrel.MinPowderToFire = 3;
-        Grains(Barrel, 2);
-        Touch(Barrel, Prop("flintlock_shot"));
+        Load(2);
         Shoot();
 
         Assert.Equal(squibs, Snd("Squib"));
@@ -152,8 +157,7 @@ public class FlintlockBarrelTests : FlintlockTest
         });
         Barrel.EnableOverpressureBlowup = true;
         Barrel.OverpressurePowderThreshold = 2;
-        Grains(Barrel, 3);
-        Touch(Barrel, Prop("flintlock_shot"));
+        Load(3);
         Shoot();
         Assert.False(stock.activeSelf);
         Assert.True(wreck.activeSelf);
@@ -161,8 +165,7 @@ public class FlintlockBarrelTests : FlintlockTest
         Assert.Equal(1, Count("gunshot tail 8"));
         Assert.Equal(0, Barrel.GetLoadedProjectiles());
 
-        Grains(Barrel, 3);
-        Touch(Barrel, Prop("flintlock_shot"));
+        Load(3);
         Barrel.Ignite();
         Frames(10);
         Assert.Equal(2, Count("gunshot tail 8"));
@@ -182,8 +185,7 @@ public class FlintlockBarrelTests : FlintlockTest
     {
         Build(0, 1);
         Barrel.HeavyRecoilDropThreshold = 0.35f;
-        Grains(Barrel, 2);
-        Touch(Barrel, Prop("flintlock_shot"));
+        Load(2);
         Shoot();
 
         Assert.False(Gun.IsHeld);

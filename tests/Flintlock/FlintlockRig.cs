@@ -109,6 +109,13 @@ public abstract class FlintlockTest : HostTest
         for (int i = 0; i < count; i++) Touch(part, Prop("flintlock_powdergrain"));
     }
 
+    /// <summary>Powder grains and one ball down the first barrel's muzzle.</summary>
+    protected void Load(int grains)
+    {
+        Grains(Barrel, grains);
+        Touch(Barrel, Prop("flintlock_shot"));
+    }
+
     protected int Snd(string name) { return Count("[sound] handling " + name + " at"); }
 
     protected int Buzz(string hand = "Hand") { return Count("[haptics] " + hand + " buzz BeginInteraction"); }

@@ -9,8 +9,7 @@ public class FlintlockShotTests : FlintlockTest
         Build();
         Frames();
 
-        Grains(Barrel, 10);
-        Touch(Barrel, Prop("flintlock_shot"));
+        Load(10);
         Grains(Pan, 1);
         Pan.SetFrizenDown();
         H.Input.AXButtonDown = true;
