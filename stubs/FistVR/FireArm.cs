@@ -110,7 +110,6 @@ namespace FistVR
         public List<FVRFireArmChamber> FChambers = new List<FVRFireArmChamber>();
         public Transform MuzzlePos;
         public Transform MagazineEjectPos;
-        public Transform MagazineMountPos;
         public FVRFireArmAudioSet AudioClipSet;
         public AudioSourcePool m_pool_shot;
         public bool IsBreachOpenForGasOut;
@@ -129,7 +128,7 @@ namespace FistVR
 
         public Transform GetMuzzle() { return MuzzlePos != null ? MuzzlePos : transform; }
 
-        public virtual Transform GetMagMountingTransform() { return MagazineMountPos != null ? MagazineMountPos : transform; }
+        public virtual Transform GetMagMountingTransform() { return transform; }
 
         public bool IsTwoHandStabilized() { return IsHeld && AltGrip != null && AltGrip.IsHeld; }
 

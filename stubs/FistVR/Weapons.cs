@@ -245,7 +245,6 @@ namespace FistVR
         public BoltActionHandleRot LastHandleRot = BoltActionHandleRot.Down;
         public float rotAngle;
         public float MinRot;
-        public float MaxRot = 90f;
         public float UnlockThreshold = 70f;
         public bool UsesQuickRelease;
         public bool m_wasTPInitiated;

@@ -71,9 +71,7 @@ namespace UnityEngine
         public static Vector3 up { get { return new Vector3(0f, 1f, 0f); } }
         public static Vector3 down { get { return new Vector3(0f, -1f, 0f); } }
         public static Vector3 right { get { return new Vector3(1f, 0f, 0f); } }
-        public static Vector3 left { get { return new Vector3(-1f, 0f, 0f); } }
         public static Vector3 forward { get { return new Vector3(0f, 0f, 1f); } }
-        public static Vector3 back { get { return new Vector3(0f, 0f, -1f); } }
 
         public float this[int i]
         {
@@ -124,14 +122,6 @@ namespace UnityEngine
             return dir * (ma + (mb - ma) * t);
         }
 
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDelta)
-        {
-            Vector3 d = target - current;
-            float m = d.magnitude;
-            if (m <= maxDelta || m == 0f) return target;
-            return current + d / m * maxDelta;
-        }
-
         public static Vector3 Project(Vector3 v, Vector3 onNormal)
         {
             float sq = onNormal.sqrMagnitude;
@@ -140,8 +130,6 @@ namespace UnityEngine
         }
 
         public static Vector3 ProjectOnPlane(Vector3 v, Vector3 planeNormal) { return v - Project(v, planeNormal); }
-
-        public static Vector3 Scale(Vector3 a, Vector3 b) { return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z); }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
@@ -232,8 +220,6 @@ namespace UnityEngine
 
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t) { return SlerpUnclamped(a, b, Mathf.Clamp01(t)); }
 
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t) { return Slerp(a, b, t); }
-
         public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
         {
             float d = Dot(a, b);
@@ -249,31 +235,10 @@ namespace UnityEngine
             return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
         }
 
-        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegrees)
-        {
-            float angle = Angle(from, to);
-            if (angle == 0f) return to;
-            return SlerpUnclamped(from, to, Math.Min(1f, maxDegrees / angle));
-        }
-
         public static Quaternion Normalize(Quaternion q)
         {
             float m = (float)Math.Sqrt(Dot(q, q));
             return m < 1e-9f ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
-        }
-
-        public static Quaternion FromToRotation(Vector3 from, Vector3 to)
-        {
-            Vector3 a = from.normalized, b = to.normalized;
-            float d = Vector3.Dot(a, b);
-            if (d < -0.999999f)
-            {
-                Vector3 axis = Vector3.Cross(Vector3.right, a);
-                if (axis.sqrMagnitude < 1e-6f) axis = Vector3.Cross(Vector3.up, a);
-                return AngleAxis(180f, axis);
-            }
-            Vector3 c = Vector3.Cross(a, b);
-            return Normalize(new Quaternion(c.x, c.y, c.z, 1f + d));
         }
 
         public static Quaternion LookRotation(Vector3 forward) { return LookRotation(forward, Vector3.up); }
@@ -374,14 +339,6 @@ namespace UnityEngine
                 this[2, 0] * p.x + this[2, 1] * p.y + this[2, 2] * p.z + this[2, 3]);
         }
 
-        public Vector3 MultiplyVector(Vector3 v)
-        {
-            return new Vector3(
-                this[0, 0] * v.x + this[0, 1] * v.y + this[0, 2] * v.z,
-                this[1, 0] * v.x + this[1, 1] * v.y + this[1, 2] * v.z,
-                this[2, 0] * v.x + this[2, 1] * v.y + this[2, 2] * v.z);
-        }
-
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
             Matrix4x4 res = new Matrix4x4();
@@ -470,7 +427,6 @@ namespace UnityEngine
         public static int RoundToInt(float f) { return (int)Math.Round(f, MidpointRounding.ToEven); }
         public static int FloorToInt(float f) { return (int)Math.Floor(f); }
         public static int CeilToInt(float f) { return (int)Math.Ceiling(f); }
-        public static bool Approximately(float a, float b) { return Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1e-6f); }
     }
 
     public static class Random

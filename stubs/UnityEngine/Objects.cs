@@ -80,7 +80,6 @@ namespace UnityEngine
         internal readonly List<Component> Components = new List<Component>();
 
         public string tag = "Untagged";
-        public int layer;
 
         public GameObject() : this("New Game Object") { }
 
@@ -263,12 +262,6 @@ namespace UnityEngine
         {
             if (routine != null) { routine.Done = true; Routines.Remove(routine); }
         }
-
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine c in Routines) c.Done = true;
-            Routines.Clear();
-        }
     }
 
     public class YieldInstruction
@@ -390,8 +383,6 @@ namespace UnityEngine
 
         public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
 
-        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-
         // Rotates by Euler angles about the object's own axes.
         public void Rotate(Vector3 eulers) { localRotation = localRotation * Quaternion.Euler(eulers); }
     }
@@ -399,9 +390,7 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime = 0.02f;
-        public static float fixedDeltaTime = 0.02f;
         public static float time;
-        public static int frameCount;
 
         /// <summary>
         /// Not the engine's: advances game time by deltaTime and runs one frame, as the engine's
@@ -411,9 +400,7 @@ namespace UnityEngine
         public static void StandInRunFrame(float deltaTime)
         {
             Time.deltaTime = deltaTime;
-            fixedDeltaTime = deltaTime;
             time += deltaTime;
-            frameCount++;
             Engine.RunFrame();
         }
     }
@@ -558,7 +545,6 @@ namespace UnityEngine
         {
             GameObject dst = new GameObject(src.name);
             dst.tag = src.tag;
-            dst.layer = src.layer;
             // Built inactive so nothing wakes before every field is copied.
             dst.SetActive(false);
             map[src] = dst;
