@@ -4,52 +4,47 @@ using Xunit;
 
 public class RifleGrenadeTests : HostTest
 {
-    private RifleGrenadeGasValve BuildRifle(out ClosedBoltWeapon rifle, out RifleGrenadeAdapterFixed adapter)
+    private readonly ClosedBoltWeapon m_rifle;
+    private readonly RifleGrenadeAdapterFixed m_adapter;
+    private readonly RifleGrenadeGasValve m_valve;
+    private readonly FVRViveHand m_hand;
+
+    public RifleGrenadeTests()
     {
-        rifle = Make("Rifle").AddComponent<ClosedBoltWeapon>();
-        adapter = Part<RifleGrenadeAdapterFixed>("Adapter", rifle.transform);
-        RifleGrenadeGasValve valve = Part<RifleGrenadeGasValve>("Valve", adapter.transform);
-        valve.Adapter = adapter;
-        Activate(rifle);
-        return valve;
+        m_rifle = Make("Rifle").AddComponent<ClosedBoltWeapon>();
+        m_adapter = Part<RifleGrenadeAdapterFixed>("Adapter", m_rifle.transform);
+        m_valve = Part<RifleGrenadeGasValve>("Valve", m_adapter.transform);
+        m_valve.Adapter = m_adapter;
+        Activate(m_rifle);
+        m_hand = Hand();
     }
 
     [Fact]
     public void ValveTapTogglesTheAdaptersCutoffAndTheRifleFollowsBothWays()
     {
-        ClosedBoltWeapon rifle;
-        RifleGrenadeAdapterFixed adapter;
-        RifleGrenadeGasValve valve = BuildRifle(out rifle, out adapter);
-        FVRViveHand hand = Hand();
-
-        Assert.True(valve.IsInteractable());
-        valve.SimpleInteraction(hand);
-        Assert.True(adapter.IsGasCutOff);
-        Assert.False(rifle.ReciprocatesOnShot);
+        Assert.True(m_valve.IsInteractable());
+        m_valve.SimpleInteraction(m_hand);
+        Assert.True(m_adapter.IsGasCutOff);
+        Assert.False(m_rifle.ReciprocatesOnShot);
         Assert.Equal(1, Count("[haptics] Hand buzz BeginInteraction"));
 
-        valve.SimpleInteraction(hand);
-        Assert.False(adapter.IsGasCutOff);
-        Assert.True(rifle.ReciprocatesOnShot);
+        m_valve.SimpleInteraction(m_hand);
+        Assert.False(m_adapter.IsGasCutOff);
+        Assert.True(m_rifle.ReciprocatesOnShot);
     }
 
     [Fact]
     public void ValveIsInertWithoutAnAdapterThatSupportsManualCutoff()
     {
-        ClosedBoltWeapon rifle;
-        RifleGrenadeAdapterFixed adapter;
-        RifleGrenadeGasValve valve = BuildRifle(out rifle, out adapter);
-        FVRViveHand hand = Hand();
+        m_adapter.SupportsManualGasCutoff = false;
+        Assert.False(m_valve.IsInteractable());
 
-        adapter.SupportsManualGasCutoff = false;
-        Assert.False(valve.IsInteractable());
-
-        valve.Adapter = null;
-        Assert.False(valve.IsInteractable());
-        valve.SimpleInteraction(hand);
+        m_valve.Adapter = null;
+        Assert.False(m_valve.IsInteractable());
+        m_valve.SimpleInteraction(m_hand);
         Assert.Equal(1, Count("[haptics] Hand buzz BeginInteraction"));
-        Assert.False(adapter.IsGasCutOff);
-        Assert.True(rifle.ReciprocatesOnShot);
+        Assert.False(m_adapter.IsGasCutOff);
+        Assert.True(m_rifle.ReciprocatesOnShot);
     }
 
     [Fact]
