@@ -130,7 +130,7 @@ namespace FistVR
 
         public virtual Transform GetMagMountingTransform() { return transform; }
 
-        public bool IsTwoHandStabilized() { return IsHeld && AltGrip != null && AltGrip.IsHeld; }
+        public bool IsTwoHandStabilized() { return IsHeld && IsForegripStabilized(); }
 
         public bool IsForegripStabilized() { return AltGrip != null && AltGrip.IsHeld; }
 

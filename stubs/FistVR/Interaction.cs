@@ -60,8 +60,6 @@ namespace FistVR
         public FVRInteractiveObject CurrentInteractable;
         public Transform PalmTransform;
 
-        public override string ToString() { return name; }
-
         private void Awake()
         {
             if (PalmTransform == null) PalmTransform = transform;

@@ -71,17 +71,15 @@ namespace FistVR
         }
 
         // 1 with the bolt forward, 0 at the lock point.
-        public float GetBoltLerpBetweenLockAndFore()
-        {
-            if (Point_Bolt_Forward == null || Point_Bolt_LockPoint == null) return CurPos == BoltPos.Forward ? 1f : 0f;
-            return Mathf.InverseLerp(Point_Bolt_LockPoint.localPosition.z, Point_Bolt_Forward.localPosition.z, m_boltZ_current);
-        }
+        public float GetBoltLerpBetweenLockAndFore() { return LerpToFore(Point_Bolt_LockPoint); }
 
         // 1 with the bolt forward, 0 at the rear.
-        public float GetBoltLerpBetweenRearAndFore()
+        public float GetBoltLerpBetweenRearAndFore() { return LerpToFore(Point_Bolt_Rear); }
+
+        private float LerpToFore(Transform from)
         {
-            if (Point_Bolt_Forward == null || Point_Bolt_Rear == null) return CurPos == BoltPos.Forward ? 1f : 0f;
-            return Mathf.InverseLerp(Point_Bolt_Rear.localPosition.z, Point_Bolt_Forward.localPosition.z, m_boltZ_current);
+            if (Point_Bolt_Forward == null || from == null) return CurPos == BoltPos.Forward ? 1f : 0f;
+            return Mathf.InverseLerp(from.localPosition.z, Point_Bolt_Forward.localPosition.z, m_boltZ_current);
         }
     }
 

@@ -109,7 +109,7 @@ namespace UnityEngine
         {
             if (m_activeSelf == value) return;
             bool wasActive = activeInHierarchy;
-            List<MonoBehaviour> before = wasActive ? Engine.LiveBehaviours(this) : null;
+            MonoBehaviour[] before = wasActive ? GetComponentsInChildren<MonoBehaviour>(false) : null;
             m_activeSelf = value;
             if (!wasActive && activeInHierarchy)
             {
@@ -460,13 +460,6 @@ namespace UnityEngine
             object result = m.Invoke(b, m.GetParameters().Length == 1 ? new object[] { arg } : null);
             IEnumerator routine = result as IEnumerator;
             if (routine != null) b.StartCoroutine(routine);
-        }
-
-        internal static List<MonoBehaviour> LiveBehaviours(GameObject root)
-        {
-            List<MonoBehaviour> res = new List<MonoBehaviour>();
-            foreach (MonoBehaviour b in root.GetComponentsInChildren<MonoBehaviour>(false)) res.Add(b);
-            return res;
         }
 
         internal static void Wake(MonoBehaviour b)
