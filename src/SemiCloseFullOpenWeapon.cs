@@ -1553,9 +1553,7 @@ public class SemiCloseFullOpenWeapon : FVRFireArm
     {
         if (Magazine != null)
         {
-            // Calls base.EjectMag directly, so this class's EjectMag override, including
-            // BoltDropsWhenEmptyMagazineEjected, does not run for button releases.
-            base.EjectMag(false);
+            EjectMag(false);
         }
     }
 
