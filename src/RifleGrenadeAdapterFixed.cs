@@ -1,8 +1,10 @@
 /*
  * Holds a rifle grenade adapter's gas cut-off state. ToggleGasCutoff flips it and makes it take
  * effect on the rifle the adapter sits on, the ClosedBoltWeapon found from the adapter upward:
- * while the gas is cut off that rifle does not reciprocate on a shot. RifleGrenadeGasValve calls
- * the toggle, and only when SupportsManualGasCutoff is set.
+ * while the gas is cut off that rifle does not reciprocate on a shot, and opening the gas gives it
+ * back its own setting. A cut-off the adapter starts with takes effect in Start, after the rifle's
+ * components have set that setting in their Awake. RifleGrenadeGasValve calls the toggle, and only
+ * when SupportsManualGasCutoff is set.
  */
 using FistVR;
 using UnityEngine;
@@ -18,6 +20,18 @@ public class RifleGrenadeAdapterFixed : MonoBehaviour
     [Tooltip("Enables verbose console logging for debugging.")]
     public bool EnableDebugLogging = false;
 
+    // The rifle's ReciprocatesOnShot from before the cut-off.
+    private bool m_rifleReciprocatesOnShot = true;
+
+    public void Start()
+    {
+        if (IsGasCutOff)
+        {
+            IsGasCutOff = false;
+            ToggleGasCutoff();
+        }
+    }
+
     public void ToggleGasCutoff()
     {
         IsGasCutOff = !IsGasCutOff;
@@ -27,11 +41,11 @@ public class RifleGrenadeAdapterFixed : MonoBehaviour
         ClosedBoltWeapon weapon = GetComponentInParent<ClosedBoltWeapon>();
         if (weapon != null)
         {
-            weapon.ReciprocatesOnShot = !IsGasCutOff;
-        }
-        else if (EnableDebugLogging)
-        {
-            Debug.Log("[RifleGrenadeAdapterFixed] No ClosedBoltWeapon found above " + gameObject.name + "; cutoff state changed only.");
+            if (IsGasCutOff)
+            {
+                m_rifleReciprocatesOnShot = weapon.ReciprocatesOnShot;
+            }
+            weapon.ReciprocatesOnShot = !IsGasCutOff && m_rifleReciprocatesOnShot;
         }
 
         if (EnableDebugLogging)

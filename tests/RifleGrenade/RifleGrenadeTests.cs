@@ -12,11 +12,17 @@ public class RifleGrenadeTests : HostTest
     public RifleGrenadeTests()
     {
         m_rifle = Make("Rifle").AddComponent<ClosedBoltWeapon>();
-        m_adapter = Part<RifleGrenadeAdapterFixed>("Adapter", m_rifle.transform);
-        m_valve = Part<RifleGrenadeGasValve>("Valve", m_adapter.transform);
-        m_valve.Adapter = m_adapter;
+        m_valve = Valve(m_rifle);
+        m_adapter = m_valve.Adapter;
         Activate(m_rifle);
         m_hand = Hand();
+    }
+
+    private RifleGrenadeGasValve Valve(ClosedBoltWeapon rifle)
+    {
+        RifleGrenadeGasValve valve = Part<RifleGrenadeGasValve>("Valve", rifle.transform);
+        valve.Adapter = Part<RifleGrenadeAdapterFixed>("Adapter", rifle.transform);
+        return valve;
     }
 
     [Fact]
@@ -45,6 +51,37 @@ public class RifleGrenadeTests : HostTest
         Assert.Equal(1, Count("[haptics] Hand buzz BeginInteraction"));
         Assert.False(m_adapter.IsGasCutOff);
         Assert.True(m_rifle.ReciprocatesOnShot);
+    }
+
+    [Fact]
+    public void ACutOffSetOnThePrefabTakesEffectOnTheRifleOnceItHasWoken()
+    {
+        ClosedBoltWeapon rifle = Make("Rifle2").AddComponent<ClosedBoltWeapon>();
+        RifleGrenadeGasValve valve = Valve(rifle);
+        valve.Adapter.IsGasCutOff = true;
+        Activate(rifle);
+        Frames();
+        Assert.False(rifle.ReciprocatesOnShot);
+
+        valve.SimpleInteraction(m_hand);
+        Assert.False(valve.Adapter.IsGasCutOff);
+        Assert.True(rifle.ReciprocatesOnShot);
+    }
+
+    [Fact]
+    public void OpeningTheGasGivesASelfCyclingRifleBackItsOwnSetting()
+    {
+        ClosedBoltWeapon rifle = Make("Rifle2").AddComponent<ClosedBoltWeapon>();
+        rifle.Bolt = Part<ClosedBolt>("Bolt", rifle.transform);
+        RifleGrenadeGasValve valve = Valve(rifle);
+        rifle.gameObject.AddComponent<KretzRifleController>();
+        Activate(rifle);
+        Frames();
+
+        valve.SimpleInteraction(m_hand);
+        valve.SimpleInteraction(m_hand);
+        Assert.False(valve.Adapter.IsGasCutOff);
+        Assert.False(rifle.ReciprocatesOnShot);
     }
 
     [Fact]
