@@ -157,6 +157,8 @@ public class FlintlockBarrelTests : FlintlockTest
         });
         Barrel.EnableOverpressureBlowup = true;
         Barrel.OverpressurePowderThreshold = 2;
+        // A fixed delay lets the falling hammer land before the blowup stops its animation.
+        Barrel.IgniteDelayRange = new Vector2(0.03f, 0.03f);
         Load(3);
         Shoot();
         Assert.False(stock.activeSelf);
