@@ -252,7 +252,7 @@ public class TromboncinoBoltHandle : BoltActionRifle_Handle
             }
             else if (Side == ReceiverSide.Tromboncino && m_tromboncinoRifle != null)
             {
-                m_tromboncinoRifle.UpdateTromboncinoBolt(BoltActionHandleState.Forward, 0f, false);
+                m_tromboncinoRifle.ForceTromboncinoBoltState(BoltActionHandleState.Forward, 0f);
             }
         }
         else
@@ -289,7 +289,7 @@ public class TromboncinoBoltHandle : BoltActionRifle_Handle
             }
             else if (Side == ReceiverSide.Tromboncino && m_tromboncinoRifle != null)
             {
-                m_tromboncinoRifle.UpdateTromboncinoBolt(BoltActionHandleState.Rear, 1f, false);
+                m_tromboncinoRifle.ForceTromboncinoBoltState(BoltActionHandleState.Rear, 1f);
             }
         }
     }

@@ -1011,6 +1011,16 @@ public class TromboncinoRifle : BoltActionRifle
 	}
 
 	/// <summary>
+	/// Records the side bolt's state and travel with no transition, for a forced mount or removal:
+	/// nothing is cocked, ejected or played, and chamber access and the proxy follow the new state.
+	/// </summary>
+	public void ForceTromboncinoBoltState(BoltActionRifle_Handle.BoltActionHandleState state, float lerp)
+	{
+		m_lastTromboncinoBoltState = state;
+		UpdateTromboncinoBolt(state, lerp, false);
+	}
+
+	/// <summary>
 	/// When the side bolt is mounted, the copy gets it mounted there too. The side hammer is cocked
 	/// to match, and unspent chamber rounds are recreated by round class.
 	/// </summary>
@@ -1026,7 +1036,7 @@ public class TromboncinoRifle : BoltActionRifle
 			}
 			else if (m_carcanoBolt != null && !m_carcanoBolt.IsBoltMounted)
 			{
-				component.SetVaultBoltLocation("None");
+				component.SetVaultBoltLocation("Carcano");
 			}
 
 			if (m_isTromboncinoCocked)

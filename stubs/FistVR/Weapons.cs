@@ -261,7 +261,8 @@ namespace FistVR
         // Plain stand-in for the game's handle mechanics: at the forward end the handle turns Up
         // while the target is above the bolt root (rifle's up axis) and Down otherwise; only while
         // Up does the root slide to the target's point between Point_Forward and Point_Rearward.
-        // Returns whether the quick-release key was used, which a run here never does.
+        // Returns true on the call in which the handle, at the forward end, turns from Up back
+        // Down (the bolt closed again), else false.
         public bool ManipulateBoltUsingPosition(Vector3 pos, bool touchpadDrive)
         {
             if (BoltActionHandleRoot == null || Point_Forward == null || Point_Rearward == null || Rifle == null) return false;
@@ -279,7 +280,7 @@ namespace FistVR
             {
                 BoltActionHandleRoot.position = GetClosestValidPoint(Point_Forward.position, Point_Rearward.position, target);
             }
-            return false;
+            return atFront && LastHandleRot == BoltActionHandleRot.Up && HandleRot == BoltActionHandleRot.Down;
         }
     }
 }

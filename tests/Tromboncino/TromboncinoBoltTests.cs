@@ -102,6 +102,29 @@ public class TromboncinoBoltTests : TromboncinoTest
         Assert.False(Rifle.IsHeld);
     }
 
+    [Fact]
+    public void TouchpadQuickReleaseHandsTheHandBackToTheRifleOnceTheSideBoltIsWorkedAndClosed()
+    {
+        Build();
+        Rifle.SetVaultBoltLocation("Tromboncino");
+        Side.UsesQuickRelease = true;
+        FVRViveHand hand = Hand();
+        Grab(hand, Rifle);
+        hand.IsInStreamlinedMode = false;
+        hand.Input.TouchpadAxes = Vector2.right;
+        hand.Input.TouchpadDown = true;
+        Frames();
+        Assert.Same(Side, hand.CurrentInteractable);
+
+        OpenBolt(hand, 0.1f);
+        Move(hand, 0.1f, 0.05f, 0f);
+        Assert.Same(Side, hand.CurrentInteractable);
+        Move(hand, 0.1f, -0.05f, 0f);
+        Assert.Same(Rifle, hand.CurrentInteractable);
+        Assert.True(Rifle.IsHeld);
+        Assert.False(Side.IsHeld);
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]

@@ -49,11 +49,12 @@ public class TromboncinoStateTests : TromboncinoTest
         Assert.Null(Rifle.Magazine);
     }
 
+    // A copy of a rifle whose bolts are both out gets its own Carcano bolt mounted.
     [Theory]
-    [InlineData("Tromboncino", "side")]
-    [InlineData("None", "")]
-    [InlineData("Bayonet", "main")]
-    public void BoltLocationIsSetSavedAndCopied(string location, string mounted)
+    [InlineData("Tromboncino", "side", "side")]
+    [InlineData("None", "", "main")]
+    [InlineData("Bayonet", "main", "main")]
+    public void BoltLocationIsSetSavedAndCopied(string location, string mounted, string copied)
     {
         TromboncinoRifle old = Build();
         old.SetVaultBoltLocation(location == "Tromboncino" ? "None" : "Tromboncino");
@@ -66,7 +67,7 @@ public class TromboncinoStateTests : TromboncinoTest
         Assert.Equal(mounted, Mounted(fresh));
 
         GameObject copy = old.DuplicateFromSpawnLock(null);
-        Assert.Equal(mounted, Mounted(copy.GetComponent<TromboncinoRifle>()));
+        Assert.Equal(copied, Mounted(copy.GetComponent<TromboncinoRifle>()));
         Object.DestroyImmediate(copy);
     }
 
@@ -95,6 +96,27 @@ public class TromboncinoStateTests : TromboncinoTest
         Assert.False(dup.PropellantChamber.IsSpent);
         Assert.Equal(FireArmRoundClass.AP, dup.PropellantChamber.GetRound().RoundClass);
         Assert.Equal(FireArmRoundClass.Grenade, dup.GrenadeChamber.GetRound().RoundClass);
+        Object.DestroyImmediate(copy);
+    }
+
+    [Fact]
+    public void AnUncockedSideHammerStaysUncockedWhenRestoredOrCopiedWithItsBoltMounted()
+    {
+        TromboncinoRifle old = Build(BoltActionRifle.HammerCockType.OnForward);
+        Pull(ArmSide());
+        Assert.False(old.IsTromboncinoCocked);
+        ClearLog();
+
+        Dictionary<string, string> flags = old.GetFlagDic();
+        Assert.Equal("Uncocked", flags["TromboncinoHammerState"]);
+        TromboncinoRifle fresh = Build(BoltActionRifle.HammerCockType.OnForward);
+        fresh.ConfigureFromFlagDic(flags);
+        Assert.True(fresh.TromboncinoBolt.IsBoltMounted);
+        Assert.False(fresh.IsTromboncinoCocked);
+
+        GameObject copy = old.DuplicateFromSpawnLock(null);
+        Assert.False(copy.GetComponent<TromboncinoRifle>().IsTromboncinoCocked);
+        Assert.Equal(0, Count("[sound] HandleForward"));
         Object.DestroyImmediate(copy);
     }
 
