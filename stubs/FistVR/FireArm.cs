@@ -9,9 +9,7 @@ namespace FistVR
     public enum FireArmRoundType
     {
         a762x54mmR,
-        a65x52mmCarcano,
-        a11mmMauser,
-        aFlintlockBall
+        a11mmMauser
     }
 
     public enum FireArmRoundClass
@@ -32,9 +30,7 @@ namespace FistVR
 
     public enum FVRSoundEnvironment
     {
-        None,
-        Forest,
-        InsideSmall
+        None
     }
 
     public enum FirearmAudioEventType

@@ -91,8 +91,7 @@ namespace FistVR
     public enum MuzzleEffectEntry
     {
         None,
-        Smoke_Flintlock,
-        Smoke_Rifle
+        Smoke_Flintlock
     }
 
     public enum MuzzleEffectSize
@@ -164,9 +163,7 @@ namespace FistVR
         {
             Abstract,
             Projectile,
-            Explosive,
-            Melee,
-            Environment
+            Melee
         }
 
         public DamageClass Class;
@@ -183,7 +180,6 @@ namespace FistVR
         public enum CartridgeState
         {
             Whole,
-            BitOpen,
             Torn
         }
 

@@ -8,10 +8,7 @@ namespace FistVR
 {
     public enum ControlMode
     {
-        Vive,
-        Oculus,
-        Index,
-        WMR
+        Index
     }
 
     /// <summary>The controller's state this frame; a run sets it. Down and Up edges last one frame.</summary>

@@ -49,7 +49,6 @@ namespace FistVR
 
         public ClosedBoltWeapon Weapon;
         public BoltPos CurPos;
-        public BoltPos LastPos;
         public float Speed_Forward = 5f;
         public float Speed_Rearward = -5f;
         public float m_curBoltSpeed;
@@ -60,8 +59,6 @@ namespace FistVR
         public bool m_isBoltLocked;
 
         public bool IsBoltLocked() { return m_isBoltLocked; }
-
-        public void ReleaseBolt() { m_isBoltLocked = false; }
 
         // The bolt's own travel is the game's; the impulse is recorded as its rearward speed.
         public void ImpartFiringImpulse()
@@ -225,7 +222,6 @@ namespace FistVR
         public enum BoltActionHandleRot
         {
             Up,
-            Mid,
             Down
         }
 

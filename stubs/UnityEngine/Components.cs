@@ -81,8 +81,6 @@ namespace UnityEngine
     {
         public Keyframe[] keys;
 
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-
         // Linear between keys, held flat beyond the ends.
         public float Evaluate(float time)
         {
@@ -105,8 +103,6 @@ namespace UnityEngine
     {
         public float time;
         public float value;
-
-        public Keyframe(float time, float value) { this.time = time; this.value = value; }
     }
 
     public static class Gizmos
@@ -150,7 +146,6 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode
     {
-        Off,
-        On
+        Off
     }
 }

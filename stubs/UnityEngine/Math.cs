@@ -44,14 +44,11 @@ namespace UnityEngine
 
         public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.x + b.x, a.y + b.y); }
         public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.x - b.x, a.y - b.y); }
-        public static Vector2 operator -(Vector2 a) { return new Vector2(-a.x, -a.y); }
         public static Vector2 operator *(Vector2 a, float d) { return new Vector2(a.x * d, a.y * d); }
-        public static Vector2 operator *(float d, Vector2 a) { return new Vector2(a.x * d, a.y * d); }
         public static Vector2 operator /(Vector2 a, float d) { return new Vector2(a.x / d, a.y / d); }
         public static bool operator ==(Vector2 a, Vector2 b) { return (a - b).sqrMagnitude < 1e-10f; }
         public static bool operator !=(Vector2 a, Vector2 b) { return !(a == b); }
         public static implicit operator Vector3(Vector2 v) { return new Vector3(v.x, v.y, 0f); }
-        public static implicit operator Vector2(Vector3 v) { return new Vector2(v.x, v.y); }
         public override bool Equals(object o) { return o is Vector2 && this == (Vector2)o; }
         public override int GetHashCode() { return x.GetHashCode() ^ (y.GetHashCode() << 2); }
         public override string ToString() { return string.Format("({0:F2}, {1:F2})", x, y); }
@@ -64,7 +61,6 @@ namespace UnityEngine
         public float z;
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
 
         public static Vector3 zero { get { return new Vector3(0f, 0f, 0f); } }
         public static Vector3 one { get { return new Vector3(1f, 1f, 1f); } }
@@ -241,8 +237,6 @@ namespace UnityEngine
             return m < 1e-9f ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
         }
 
-        public static Quaternion LookRotation(Vector3 forward) { return LookRotation(forward, Vector3.up); }
-
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
             Vector3 f = forward.normalized;
@@ -395,7 +389,6 @@ namespace UnityEngine
         public static readonly float Epsilon = float.Epsilon;
 
         public static float Abs(float f) { return Math.Abs(f); }
-        public static int Abs(int i) { return Math.Abs(i); }
         public static float Sin(float f) { return (float)Math.Sin(f); }
         public static float Cos(float f) { return (float)Math.Cos(f); }
         public static float Acos(float f) { return (float)Math.Acos(f); }
@@ -403,7 +396,6 @@ namespace UnityEngine
         public static float Sqrt(float f) { return (float)Math.Sqrt(f); }
         public static float Sign(float f) { return f >= 0f ? 1f : -1f; }
         public static float Min(float a, float b) { return a < b ? a : b; }
-        public static int Min(int a, int b) { return a < b ? a : b; }
         public static float Max(float a, float b) { return a > b ? a : b; }
         public static int Max(int a, int b) { return a > b ? a : b; }
 

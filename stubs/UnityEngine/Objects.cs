@@ -39,11 +39,6 @@ namespace UnityEngine
 
         public override string ToString() { return name; }
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return (T)Engine.Clone(original, null, false, Vector3.zero, Quaternion.identity);
-        }
-
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             return (T)Engine.Clone(original, parent, false, Vector3.zero, Quaternion.identity);
@@ -52,11 +47,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             return (T)Engine.Clone(original, null, true, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return (T)Engine.Clone(original, parent, true, position, rotation);
         }
 
         // Takes effect at the end of the frame.
@@ -80,8 +70,6 @@ namespace UnityEngine
         internal readonly List<Component> Components = new List<Component>();
 
         public string tag = "Untagged";
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -138,9 +126,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { return transform.GetComponent<T>(); }
-        public T GetComponentInChildren<T>() { return transform.GetComponentInChildren<T>(); }
-        public T GetComponentInParent<T>() { return transform.GetComponentInParent<T>(); }
-        public T[] GetComponentsInChildren<T>() { return transform.GetComponentsInChildren<T>(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return transform.GetComponentsInChildren<T>(includeInactive); }
 
         public void SendMessage(string methodName, object value)
@@ -168,21 +153,10 @@ namespace UnityEngine
 
         public Transform transform { get { return m_gameObject.transform; } }
 
-        public string tag { get { return m_gameObject.tag; } set { m_gameObject.tag = value; } }
-
-        public bool CompareTag(string t) { return m_gameObject.tag == t; }
-
         public T GetComponent<T>()
         {
             foreach (Component c in m_gameObject.Components) if (!c.IsDestroyed && c is T) return (T)(object)c;
             return default(T);
-        }
-
-        public T[] GetComponents<T>()
-        {
-            List<T> res = new List<T>();
-            foreach (Component c in m_gameObject.Components) if (!c.IsDestroyed && c is T) res.Add((T)(object)c);
-            return res.ToArray();
         }
 
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
@@ -293,7 +267,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         private Transform m_parent;
         private readonly List<Transform> m_children = new List<Transform>();
@@ -313,8 +287,6 @@ namespace UnityEngine
         public int childCount { get { return m_children.Count; } }
 
         public Transform GetChild(int index) { return m_children[index]; }
-
-        public IEnumerator GetEnumerator() { return m_children.ToArray().GetEnumerator(); }
 
         public void SetParent(Transform newParent) { SetParent(newParent, true); }
 
@@ -359,12 +331,6 @@ namespace UnityEngine
         {
             get { return m_parent == null ? localRotation : m_parent.rotation * localRotation; }
             set { localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value; }
-        }
-
-        public Vector3 eulerAngles
-        {
-            get { return rotation.eulerAngles; }
-            set { rotation = Quaternion.Euler(value); }
         }
 
         public Vector3 localEulerAngles

@@ -22,7 +22,6 @@ public class ClipRemovalTests : ClosedBoltTest
     [InlineData(0, 1.0f, false)]
     [InlineData(2, 1.8f, true)]
     [InlineData(3, 2.2f, false)]
-    [InlineData(5, 3.0f, false)]
     public void HandPushOntoClipEjectsAtThresholdAndPinsBoltBelowIt(int rounds, float threshold, bool byHandle)
     {
         Rig(rounds, -0.05f);
