@@ -496,9 +496,9 @@ public class SemiCloseFullOpenBolt : FVRInteractiveObject
             clampRange = new Vector2(m_boltZ_rear, m_boltZ_lock);
         }
 
-        // Later checks overwrite earlier ones. The safety limit applies only once the bolt is at
-        // or behind the safety point, which confines it to the safety-to-forward span.
-        if (UsesAKSafetyLock && Weapon.IsWeaponOnSafe() && m_boltZ_current <= m_boltZ_safetylock)
+        // Later checks overwrite earlier ones. The safety limit applies while the bolt is at or
+        // forward of the safety point, which confines it to the safety-to-forward span.
+        if (UsesAKSafetyLock && Weapon.IsWeaponOnSafe() && m_boltZ_current >= m_boltZ_safetylock)
         {
             clampRange = new Vector2(m_boltZ_safetylock, m_boltZ_forward);
         }

@@ -337,12 +337,12 @@ public class SemiCloseFullOpenBoltHandle : FVRInteractiveObject
             }
 
             // The full local rotation is rewritten with X and Y zeroed, and only when the angle
-            // changes by more than 0.1 degrees.
+            // differs from the last one written by more than 0.1 degrees.
             if (Mathf.Abs(targetRot - m_currentRot) > 0.1f)
             {
                 transform.localEulerAngles = new Vector3(0f, 0f, targetRot);
+                m_currentRot = targetRot;
             }
-            m_currentRot = targetRot;
         }
 
         // A free reciprocating handle gets its position from the bolt through

@@ -163,7 +163,7 @@ public class StreamlinedFlintlockBarrel : MonoBehaviour
     public MuzzleEffectSize DefaultMuzzleEffectSize = (MuzzleEffectSize)1;
     [Tooltip("Optional overfire spark/ember particle system at the muzzle.")]
     public ParticleSystem MuzzleOverFireSystem;
-    [Tooltip("Min/max euler scale range for MuzzleOverFireSystem based on powder charge.")]
+    [Tooltip("Min/max scale range for MuzzleOverFireSystem based on powder charge.")]
     public Vector2 MuzzleOverFireScaleRange = new Vector2(0.3f, 2.0f);
     /// <summary>
     /// Lerped by the powder fill ratio. The rounded count also sets the number of fire-jet
@@ -717,7 +717,7 @@ public class StreamlinedFlintlockBarrel : MonoBehaviour
         if (MuzzleOverFireSystem != null)
         {
             float visualScale = Mathf.Lerp(MuzzleOverFireScaleRange.x, MuzzleOverFireScaleRange.y, powderNormalized);
-            MuzzleOverFireSystem.transform.localEulerAngles = new Vector3(visualScale, visualScale, visualScale);
+            MuzzleOverFireSystem.transform.localScale = new Vector3(visualScale, visualScale, visualScale);
             MuzzleOverFireSystem.Emit(Mathf.RoundToInt(emitCount));
         }
         if (m_pan != null)

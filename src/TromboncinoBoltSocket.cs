@@ -37,6 +37,10 @@ public class TromboncinoBoltSocket : MonoBehaviour
     /// Starts at -10 so the first throttled message always passes the 0.5 s gap.
     /// </summary>
     private float m_lastRejectLogTime = -10f;
+    /// <summary>
+    /// Starts at -10 so the first refusal always plays the rejection sound.
+    /// </summary>
+    private float m_lastRejectSoundTime = -10f;
 
     private void Awake()
     {
@@ -139,11 +143,13 @@ public class TromboncinoBoltSocket : MonoBehaviour
         }
 
         // Refusal by Rifle plays the rejection sound, if one is set, before the contact is
-        // dropped.
+        // dropped. Like the log, it keeps a 0.5 s gap, so stay contacts do not replay it every
+        // physics step.
         if (Rifle != null && !Rifle.CanAcceptBolt())
         {
-            if (Rifle.AudEvent_BoltRejected != null)
+            if (Rifle.AudEvent_BoltRejected != null && Time.time - m_lastRejectSoundTime >= 0.5f)
             {
+                m_lastRejectSoundTime = Time.time;
                 Rifle.PlayAudioAsHandling(Rifle.AudEvent_BoltRejected, transform.position);
             }
             LogThrottled("Refused dock on " + gameObject.name + ": another bolt is already mounted.");

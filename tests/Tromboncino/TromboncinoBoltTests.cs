@@ -184,5 +184,8 @@ public class TromboncinoBoltTests : TromboncinoTest
         MainSocket.SendMessage("OnTriggerEnter", BoltPrefab.GetComponent<Collider>());
         Assert.False(Main.IsBoltMounted);
         Assert.Equal(1, Count("[sound] handling Rejected"));
+        Frames();
+        MainSocket.SendMessage("OnTriggerStay", BoltPrefab.GetComponent<Collider>());
+        Assert.Equal(1, Count("[sound] handling Rejected"));
     }
 }
