@@ -438,7 +438,7 @@ public class MannlicherExtension : MonoBehaviour
     {
         if (Weapon != null && Weapon.Bolt != null)
         {
-            return (int)Weapon.Bolt.CurPos <= (int)ClosedBolt.BoltPos.ForwardToMid;
+            return Weapon.Bolt.CurPos <= ClosedBolt.BoltPos.ForwardToMid;
         }
         else if (BoltActionWeapon != null)
         {

@@ -414,7 +414,7 @@ public class TromboncinoBoltHandle : BoltActionRifle_Handle
         }
 
         // ── Dynamic Two-Stage Tug Threshold ───────────────────────────────────
-        bool isRifleTriggerHeld = false;
+        bool isCatchHeld = false;
         float currentLerp = CalculateWorldBoltLerp();
         // The assist flag comes from the bolt hand: A/X in streamlined mode, otherwise a touchpad
         // press within 45 degrees of straight down.
@@ -422,11 +422,11 @@ public class TromboncinoBoltHandle : BoltActionRifle_Handle
         {
             if (m_hand.IsInStreamlinedMode)
             {
-                if (m_hand.Input.AXButtonPressed) isRifleTriggerHeld = true;
+                if (m_hand.Input.AXButtonPressed) isCatchHeld = true;
             }
             else
             {
-                if (m_hand.Input.TouchpadPressed && Vector3.Angle(m_hand.Input.TouchpadAxes, Vector2.down) < 45f) isRifleTriggerHeld = true;
+                if (m_hand.Input.TouchpadPressed && Vector3.Angle(m_hand.Input.TouchpadAxes, Vector2.down) < 45f) isCatchHeld = true;
             }
         }
 
@@ -449,11 +449,11 @@ public class TromboncinoBoltHandle : BoltActionRifle_Handle
         FVRFireArmRound nextRound = null;
         if (Side == ReceiverSide.Carcano && Rifle != null)
         {
-            nextRound = Rifle.UpdateBolt(HandleState, currentLerp, isRifleTriggerHeld);
+            nextRound = Rifle.UpdateBolt(HandleState, currentLerp, isCatchHeld);
         }
         else if (Side == ReceiverSide.Tromboncino && m_tromboncinoRifle != null)
         {
-            nextRound = m_tromboncinoRifle.UpdateTromboncinoBolt(HandleState, currentLerp, isRifleTriggerHeld);
+            nextRound = m_tromboncinoRifle.UpdateTromboncinoBolt(HandleState, currentLerp, isCatchHeld);
         }
 
         LastHandleState = HandleState;
@@ -656,10 +656,10 @@ public class TromboncinoBoltHandle : BoltActionRifle_Handle
         if (DetachedBoltPrefab != null)
         {
             GameObject go = Instantiate(DetachedBoltPrefab, spawnPos, spawnRot);
-            TromboncinoStandaloneBolt sbb = go.GetComponent<TromboncinoStandaloneBolt>();
+            TromboncinoStandaloneBolt standaloneBolt = go.GetComponent<TromboncinoStandaloneBolt>();
             // Sound and hand transfer happen only if the prefab carries TromboncinoStandaloneBolt;
             // without a prefab the bolt is hidden and nothing spawns.
-            if (sbb != null)
+            if (standaloneBolt != null)
             {
                 if (AudEvent_Detach != null)
                 {
@@ -669,9 +669,9 @@ public class TromboncinoBoltHandle : BoltActionRifle_Handle
 
                 if (hand != null)
                 {
-                    sbb.BeginInteraction(hand);
-                    hand.ForceSetInteractable(sbb);
-                    sbb.MatchHandGrip(hand);
+                    standaloneBolt.BeginInteraction(hand);
+                    hand.ForceSetInteractable(standaloneBolt);
+                    standaloneBolt.MatchHandGrip(hand);
                 }
             }
         }

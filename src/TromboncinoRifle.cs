@@ -384,11 +384,11 @@ public class TromboncinoRifle : BoltActionRifle
 		}
 
 		m_isMagReleasePressed = false;
-		// flag means a quick-release hand-off happens this frame, flag2 allows touchpad bolt
-		// driving, and flag3 allows quick-release.
-		bool flag = false;
-		bool flag2 = false;
-		bool flag3 = false;
+		// doQuickRelease means a quick-release hand-off happens this frame, canTouchpadDrive
+		// allows touchpad bolt driving, and canQuickRelease allows quick-release.
+		bool doQuickRelease = false;
+		bool canTouchpadDrive = false;
+		bool canQuickRelease = false;
 
 		TromboncinoBoltHandle activeBolt = this.GetActiveBolt();
 		bool isTromboncinoActive = (activeBolt != null && activeBolt == this.TromboncinoBolt);
@@ -401,17 +401,17 @@ public class TromboncinoRifle : BoltActionRifle
 			// AXButtonDown ejects once per press.
 			if (HasMagEjectionButton && hand.Input.AXButtonDown && m_hasTriggeredUpSinceBegin) ReleaseCarcanoClip();
 
-			flag3 = true;
-			if (Bipod != null && Bipod.IsBipodActive) flag3 = false;
+			canQuickRelease = true;
+			if (Bipod != null && Bipod.IsBipodActive) canQuickRelease = false;
 			// Both bolt modes are dropped unless the bolt may move and the side bolt is the active
 			// one. The Carcano bolt never uses these paths because the base handles it.
-			if (!CanBoltMove() || !isTromboncinoActive) { flag2 = false; flag3 = false; }
+			if (!CanBoltMove() || !isTromboncinoActive) { canTouchpadDrive = false; canQuickRelease = false; }
 
 			// In streamlined mode, quick-release comes from the B/Y button on the alt-grip hand
 			// and needs a Forward bolt that uses quick release.
-			if (flag3 && AltGrip != null && AltGrip.m_hasTriggeredUpSinceBegin && AltGrip.IsHeld && AltGrip.m_hand.Input.BYButtonDown && activeBolt.UsesQuickRelease && activeBolt.HandleState == BoltActionRifle_Handle.BoltActionHandleState.Forward)
+			if (canQuickRelease && AltGrip != null && AltGrip.m_hasTriggeredUpSinceBegin && AltGrip.IsHeld && AltGrip.m_hand.Input.BYButtonDown && activeBolt.UsesQuickRelease && activeBolt.HandleState == BoltActionRifle_Handle.BoltActionHandleState.Forward)
 			{
-				flag = true;
+				doQuickRelease = true;
 			}
 		}
 		else
@@ -427,28 +427,28 @@ public class TromboncinoRifle : BoltActionRifle
 			// quick-release off.
 			if (FistVR.GM.Options.QuickbeltOptions.BoltActionModeSetting == FistVR.QuickbeltOptions.BoltActionMode.Quickbolting)
 			{
-				flag3 = true;
+				canQuickRelease = true;
 			}
 			if (FistVR.GM.Options.QuickbeltOptions.BoltActionModeSetting == FistVR.QuickbeltOptions.BoltActionMode.Slidebolting)
 			{
-				flag2 = true;
+				canTouchpadDrive = true;
 			}
 			if (FistVR.GM.Options.ControlOptions.UseGunRigMode2)
 			{
-				flag2 = true;
-				flag3 = true;
+				canTouchpadDrive = true;
+				canQuickRelease = true;
 			}
 			if (Bipod != null && Bipod.IsBipodActive)
 			{
-				flag2 = true;
-				flag3 = false;
+				canTouchpadDrive = true;
+				canQuickRelease = false;
 			}
-			if (!CanBoltMove() || !isTromboncinoActive) { flag2 = false; flag3 = false; }
+			if (!CanBoltMove() || !isTromboncinoActive) { canTouchpadDrive = false; canQuickRelease = false; }
 
 			// A closed, cocked side bolt with its handle down is not driven from the touchpad.
 			if (isTromboncinoActive && m_isTromboncinoCocked && activeBolt.HandleState == BoltActionRifle_Handle.BoltActionHandleState.Forward && activeBolt.HandleRot == BoltActionRifle_Handle.BoltActionHandleRot.Down)
 			{
-				flag2 = false;
+				canTouchpadDrive = false;
 			}
 
 			// Right means quick-release, left means fire selector, and down means clip release.
@@ -456,9 +456,9 @@ public class TromboncinoRifle : BoltActionRifle
 			// conditions fail.
 			if (hand.Input.TouchpadDown && TouchPadAxes.magnitude > 0.1f)
 			{
-				if (flag3 && Vector2.Angle(TouchPadAxes, Vector2.right) <= 45f && activeBolt.UsesQuickRelease && activeBolt.HandleState == BoltActionRifle_Handle.BoltActionHandleState.Forward)
+				if (canQuickRelease && Vector2.Angle(TouchPadAxes, Vector2.right) <= 45f && activeBolt.UsesQuickRelease && activeBolt.HandleState == BoltActionRifle_Handle.BoltActionHandleState.Forward)
 				{
-					flag = true;
+					doQuickRelease = true;
 				}
 				else if (Vector2.Angle(TouchPadAxes, Vector2.left) <= 45f && HasFireSelectorButton)
 				{
@@ -471,9 +471,9 @@ public class TromboncinoRifle : BoltActionRifle
 			}
 		}
 
-		if (m_hasTriggeredUpSinceBegin && !flag)
+		if (m_hasTriggeredUpSinceBegin && !doQuickRelease)
 		{
-			if (flag2)
+			if (canTouchpadDrive)
 			{
 				// Touch driving needs a second support: an alt grip, gun-rig mode 2, or an active
 				// bipod.
@@ -531,7 +531,7 @@ public class TromboncinoRifle : BoltActionRifle
 		// Runs before the hand-off below, so a trigger pull on this frame is still processed.
 		FiringSystem();
 
-		if (flag)
+		if (doQuickRelease)
 		{
 			// The rifle is released from the hand, the side bolt is grabbed, and TPInitiate is
 			// called on it. This happens only with an alt grip present.
@@ -623,7 +623,7 @@ public class TromboncinoRifle : BoltActionRifle
 				}
 
 				// Scale upward force based on remaining rounds
-				float t = Mathf.Clamp01((float)remainingRounds / (float)capacity);
+				float t = Mathf.Clamp01((float)remainingRounds / capacity);
 				float ejectForce = Mathf.Lerp(PartialClipEjectSpeedMin, PartialClipEjectSpeedMax, t);
 
 				if (mag.RootRigidbody != null)
@@ -848,29 +848,29 @@ public class TromboncinoRifle : BoltActionRifle
 			{
 				if (GrenadeChamber.Fire())
 				{
-					float muzzleVelMultGrenade = GetCombinedMuzzleDeviceAccuracy();
+					float muzzleAccuracyGrenade = GetCombinedMuzzleDeviceAccuracy();
 					// Drop and drift are multiplied by about 1/60 to become rotation offsets in
 					// degrees.
 					float dropAdjGrenade = GetCombinedFixedDrop(AccuracyClass) * 0.0166667f;
-					Vector2 vector2Grenade = GetCombinedFixedDrift(AccuracyClass) * 0.0166667f;
+					Vector2 driftAdjGrenade = GetCombinedFixedDrift(AccuracyClass) * 0.0166667f;
 					for (int j = 0; j < grenadeRound.NumProjectiles; j++)
 					{
 						if (grenadeRound.BallisticProjectilePrefab != null)
 						{
-							float spreadGrenade = grenadeRound.ProjectileSpread + muzzleVelMultGrenade;
-							GameObject gameObject = UnityEngine.Object.Instantiate(grenadeRound.BallisticProjectilePrefab, muzzle.position, muzzle.rotation);
+							float spreadGrenade = grenadeRound.ProjectileSpread + muzzleAccuracyGrenade;
+							GameObject projectileObject = UnityEngine.Object.Instantiate(grenadeRound.BallisticProjectilePrefab, muzzle.position, muzzle.rotation);
 							// Averaging three random points clusters the spread toward the centre
 							// and keeps it within spreadGrenade.
-							Vector2 vector4 = (UnityEngine.Random.insideUnitCircle + UnityEngine.Random.insideUnitCircle + UnityEngine.Random.insideUnitCircle) * 0.33333334f * spreadGrenade;
+							Vector2 spreadOffset = (UnityEngine.Random.insideUnitCircle + UnityEngine.Random.insideUnitCircle + UnityEngine.Random.insideUnitCircle) * 0.33333334f * spreadGrenade;
 							// Pitch is random x plus drift y plus drop; yaw is random y plus drift
 							// x.
-							gameObject.transform.Rotate(new Vector3(vector4.x + vector2Grenade.y + dropAdjGrenade, vector4.y + vector2Grenade.x, 0f));
-							BallisticProjectile component = gameObject.GetComponent<BallisticProjectile>();
-							if (component != null)
+							projectileObject.transform.Rotate(new Vector3(spreadOffset.x + driftAdjGrenade.y + dropAdjGrenade, spreadOffset.y + driftAdjGrenade.x, 0f));
+							BallisticProjectile projectile = projectileObject.GetComponent<BallisticProjectile>();
+							if (projectile != null)
 							{
 								// Example: base 50 × chamber 1.0 × TromboncinoVelocityMultiplier
 								// 1.2 gives 60.
-								component.Fire(component.MuzzleVelocityBase * GrenadeChamber.ChamberVelocityMultiplier * this.TromboncinoVelocityMultiplier, gameObject.transform.forward, this, true);
+								projectile.Fire(projectile.MuzzleVelocityBase * GrenadeChamber.ChamberVelocityMultiplier * this.TromboncinoVelocityMultiplier, projectileObject.transform.forward, this, true);
 							}
 						}
 					}
@@ -955,13 +955,13 @@ public class TromboncinoRifle : BoltActionRifle
 				// The round is thrown rightward and upward by the base ejection forces and spun
 				// about the rifle's up axis, starting from the side ejection point or the main
 				// one.
-				FVRFireArmRound fVRFireArmRound = PropellantChamber.EjectRound(trombEjection.position, base.transform.right * RightwardEjectionForce + base.transform.up * UpwardEjectionForce, base.transform.up * YSpinEjectionTorque, trombEjection.position, trombEjection.rotation, false);
+				FVRFireArmRound ejectedRound = PropellantChamber.EjectRound(trombEjection.position, base.transform.right * RightwardEjectionForce + base.transform.up * UpwardEjectionForce, base.transform.up * YSpinEjectionTorque, trombEjection.position, trombEjection.rotation, false);
 				PlayAudioEvent(FirearmAudioEventType.HandleBack, 1f);
 
 				// Hand the ejected round to the caller when the catch is held and the round is unfired
-				if (isCatchHeld && fVRFireArmRound != null && !fVRFireArmRound.IsSpent)
+				if (isCatchHeld && ejectedRound != null && !ejectedRound.IsSpent)
 				{
-					result = fVRFireArmRound;
+					result = ejectedRound;
 				}
 			}
 			else
@@ -1026,34 +1026,34 @@ public class TromboncinoRifle : BoltActionRifle
 	/// </summary>
 	public override GameObject DuplicateFromSpawnLock(FVRViveHand hand)
 	{
-		GameObject gameObject = base.DuplicateFromSpawnLock(hand);
-		TromboncinoRifle component = gameObject.GetComponent<TromboncinoRifle>();
-		if (component != null)
+		GameObject copyObject = base.DuplicateFromSpawnLock(hand);
+		TromboncinoRifle copy = copyObject.GetComponent<TromboncinoRifle>();
+		if (copy != null)
 		{
 			if (TromboncinoBolt != null && TromboncinoBolt.IsBoltMounted)
 			{
-				component.SetVaultBoltLocation("Tromboncino");
+				copy.SetVaultBoltLocation("Tromboncino");
 			}
 			else if (m_carcanoBolt != null && !m_carcanoBolt.IsBoltMounted)
 			{
-				component.SetVaultBoltLocation("Carcano");
+				copy.SetVaultBoltLocation("Carcano");
 			}
 
 			if (m_isTromboncinoCocked)
 			{
-				component.CockTromboncinoHammer();
+				copy.CockTromboncinoHammer();
 			}
 
-			if (PropellantChamber != null && PropellantChamber.IsFull && !PropellantChamber.IsSpent && component.PropellantChamber != null)
+			if (PropellantChamber != null && PropellantChamber.IsFull && !PropellantChamber.IsSpent && copy.PropellantChamber != null)
 			{
-				component.PropellantChamber.Autochamber(PropellantChamber.GetRound().RoundClass);
+				copy.PropellantChamber.Autochamber(PropellantChamber.GetRound().RoundClass);
 			}
-			if (GrenadeChamber != null && GrenadeChamber.IsFull && !GrenadeChamber.IsSpent && component.GrenadeChamber != null)
+			if (GrenadeChamber != null && GrenadeChamber.IsFull && !GrenadeChamber.IsSpent && copy.GrenadeChamber != null)
 			{
-				component.GrenadeChamber.Autochamber(GrenadeChamber.GetRound().RoundClass);
+				copy.GrenadeChamber.Autochamber(GrenadeChamber.GetRound().RoundClass);
 			}
 		}
-		return gameObject;
+		return copyObject;
 	}
 
 	/// <summary>

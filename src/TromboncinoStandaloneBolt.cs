@@ -51,7 +51,7 @@ public class TromboncinoStandaloneBolt : FVRPhysicalObject
 
         if (SnapToPoseOverrideOnDetach)
         {
-            // 1. Turn off Grab Point override
+            // Turn off Grab Point override
             UseGrabPointChild = false;
 
             if (PoseOverride != null)
