@@ -354,8 +354,8 @@ public class SemiCloseFullOpenBolt : FVRInteractiveObject
         {
             // Direction from the palm to the bolt. A positive dot with the bolt's right axis means
             // the palm sits on the bolt's left side.
-            Vector3 localHandDir = (transform.position - m_hand.PalmTransform.position).normalized;
-            if (Vector3.Dot(localHandDir, transform.right) > 0)
+            Vector3 palmToBoltDir = (transform.position - m_hand.PalmTransform.position).normalized;
+            if (Vector3.Dot(palmToBoltDir, transform.right) > 0)
             {
                 RotatingPart.localEulerAngles = RotatingPartLeftEulers;
             }
@@ -567,8 +567,8 @@ public class SemiCloseFullOpenBolt : FVRInteractiveObject
                         // The offset is the distance travelled from forward, capped at
                         // LagMagnitude. The whole localPosition is overwritten, so the piece rests
                         // at its parent's origin.
-                        float absBoltZ = Mathf.Abs(m_boltZ_forward - m_boltZ_current); 
-                        posOffset.z = Mathf.Clamp(absBoltZ, 0f, LagMagnitude);
+                        float distFromForward = Mathf.Abs(m_boltZ_forward - m_boltZ_current); 
+                        posOffset.z = Mathf.Clamp(distFromForward, 0f, LagMagnitude);
                     }
                     ZRotPiece.localPosition = posOffset;
                 }

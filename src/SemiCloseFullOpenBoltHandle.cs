@@ -285,7 +285,7 @@ public class SemiCloseFullOpenBoltHandle : FVRInteractiveObject
             // This is the normalised place of the current angle between the lower and upper catch
             // angles. For example, with Standard 0, Safe 90 and angle 60, it gives 0.67, so a
             // released handle snaps to 90.
-            float distToStandard = Mathf.InverseLerp(Mathf.Min(Rot_Standard, Rot_Safe), Mathf.Max(Rot_Standard, Rot_Safe), targetRot);
+            float catchAngleLerp = Mathf.InverseLerp(Mathf.Min(Rot_Standard, Rot_Safe), Mathf.Max(Rot_Standard, Rot_Safe), targetRot);
 
             if (isHeld && m_hand != null)
             {
@@ -293,14 +293,14 @@ public class SemiCloseFullOpenBoltHandle : FVRInteractiveObject
                 // Ahead of the limit, the held angle stays at its last value.
                 if (m_posZ_current < m_posZ_safetyrotLimit)
                 {
-                    Vector3 wHandAngle = m_hand.Input.Pos - transform.position;
-                    wHandAngle = Vector3.ProjectOnPlane(wHandAngle, transform.forward).normalized;
+                    Vector3 handDir = m_hand.Input.Pos - transform.position;
+                    handDir = Vector3.ProjectOnPlane(handDir, transform.forward).normalized;
 
                     Vector3 referenceUp = Weapon.transform.up;
                     // This is the signed angle around the handle's forward axis between the
                     // weapon's up and the hand direction, in degrees. It is clamped to the span
                     // between the two catch angles.
-                    targetRot = Mathf.Atan2(Vector3.Dot(transform.forward, Vector3.Cross(referenceUp, wHandAngle)), Vector3.Dot(referenceUp, wHandAngle)) * Mathf.Rad2Deg;
+                    targetRot = Mathf.Atan2(Vector3.Dot(transform.forward, Vector3.Cross(referenceUp, handDir)), Vector3.Dot(referenceUp, handDir)) * Mathf.Rad2Deg;
                     targetRot = Mathf.Clamp(targetRot, Mathf.Min(Rot_Standard, Rot_Safe), Mathf.Max(Rot_Standard, Rot_Safe));
                 }
             }
@@ -308,7 +308,7 @@ public class SemiCloseFullOpenBoltHandle : FVRInteractiveObject
             {
                 // On release, the catch snaps to whichever end angle is nearer, with ties going to
                 // the lower angle.
-                if (distToStandard <= 0.5f)
+                if (catchAngleLerp <= 0.5f)
                 {
                     targetRot = Mathf.Min(Rot_Standard, Rot_Safe);
                 }

@@ -866,7 +866,7 @@ public class SemiCloseFullOpenWeapon : FVRFireArm
             }
         }
 
-        bool flag = false;
+        bool roundStripped = false;
         GameObject roundObject = null;
 
         // A belt takes priority over a magazine, and a belt-box magazine never feeds through this
@@ -875,17 +875,17 @@ public class SemiCloseFullOpenWeapon : FVRFireArm
         {
             if (!m_proxy.IsFull && BeltDD.HasARound())
             {
-                flag = true;
+                roundStripped = true;
                 roundObject = BeltDD.RemoveRound(false);
             }
         }
         else if (!m_proxy.IsFull && Magazine != null && !Magazine.IsBeltBox && Magazine.HasARound())
         {
-            flag = true;
+            roundStripped = true;
             roundObject = Magazine.RemoveRound(false);
         }
 
-        if (flag && roundObject != null)
+        if (roundStripped && roundObject != null)
         {
             // Only a successfully removed round is shown in the proxy.
             m_proxy.SetFromPrefabReference(roundObject);
