@@ -681,7 +681,7 @@ public class StreamlinedFlintlockBarrel : MonoBehaviour
         float divMax = Mathf.Max(1, MinPowderForFullVelocity);
         // Example with defaults: 4 grains gives lerp(0.4, 1, 0.4) = 0.64. Two loads divide this by
         // √2 to about 0.45, and an untamped load halves it to about 0.23.
-        float velMult = Mathf.Lerp(MinVelocityMult, 1.0f, Mathf.Clamp01((float)m_powderAmount / divMax));
+        float velMult = Mathf.Lerp(MinVelocityMult, 1.0f, Mathf.Clamp01(m_powderAmount / divMax));
 
         // Scale velocity down with multiple projectiles (friction)
         if (m_loadedProjectiles > 1)

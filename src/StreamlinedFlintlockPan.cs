@@ -133,7 +133,7 @@ public class StreamlinedFlintlockPan : MonoBehaviour, IFVRDamageable
     /// Starts at 1 so the first spill can happen immediately; afterwards it is reset to 0 on each
     /// spilled grain and counts up toward SpillInterval.
     /// </summary>
-    private float m_timeSinceSpawn = 1f;
+    private float m_timeSinceLastSpill = 1f;
     /// <summary>
     /// Grain objects already counted; Destroy is deferred until the end of the frame, so a grain
     /// with several colliders could otherwise enter the trigger more than once.
@@ -207,9 +207,9 @@ public class StreamlinedFlintlockPan : MonoBehaviour, IFVRDamageable
             }
         }
 
-        if (m_timeSinceSpawn < 1f)
+        if (m_timeSinceLastSpill < 1f)
         {
-            m_timeSinceSpawn += Time.deltaTime;
+            m_timeSinceLastSpill += Time.deltaTime;
         }
 
         if (AllowPanSpill)
@@ -223,13 +223,13 @@ public class StreamlinedFlintlockPan : MonoBehaviour, IFVRDamageable
                     // Tilt is measured on the weapon's up axis, not the pan's; over SpillTiltAngle
                     // (120° by default) means roughly upside down.
                     float angle = Vector3.Angle(m_weapon.transform.up, Vector3.up);
-                    if (angle > SpillTiltAngle && m_timeSinceSpawn >= SpillInterval)
+                    if (angle > SpillTiltAngle && m_timeSinceLastSpill >= SpillInterval)
                     {
                         // Removes one whole grain per SpillInterval, so 3 grains at 0.08 s take
                         // about 0.24 s of inverted holding to empty.
                         m_numGrainsPowderOn = Mathf.Clamp(m_numGrainsPowderOn - 1f, 0f, MaxPanGrains);
                         UpdatePrimedVisuals();
-                        m_timeSinceSpawn = 0f;
+                        m_timeSinceLastSpill = 0f;
 
                         if (GrainPrefab != null)
                         {

@@ -522,9 +522,9 @@ public class StreamlinedFlintlockWeapon : FVRFireArm
                 // A pan that does not use a frizzen always counts as ready. The spark effect needs
                 // both a spark and a lowered frizzen, but the pan receives HammerHit either way
                 // and is told whether a spark formed.
-                bool frizenDown = !currentPan.UseFrizzen || currentPan.FrizenState == StreamlinedFlintlockPan.FState.Down;
+                bool canStrikePan = !currentPan.UseFrizzen || currentPan.FrizenState == StreamlinedFlintlockPan.FState.Down;
 
-                if (hasSpark && frizenDown)
+                if (hasSpark && canStrikePan)
                 {
                     PlayWeaponAudio(AudEvent_Spark, pos);
                     if (Sparks != null)
