@@ -226,16 +226,16 @@ public class ClosedBoltClipRemoval : MonoBehaviour
         // 1. Spring Slam (Only if handless)
         if (controllingHand == null && EjectOnSpringSlam)
         {
-            // crossedZero means the bolt was more than 0.002 behind the lock point last frame and
-            // is now within 0.015 of it or beyond. releasedLockSlam means the bolt just went from
+            // crossedLockPoint means the bolt was more than 0.002 behind the lock point last frame
+            // and is now within 0.015 of it or beyond. releasedLockSlam means the bolt just went from
             // locked to unlocked, and activeSlam means it is inside the window and still
             // advancing. Any one ejects with no speed test, and only when no hand holds the bolt
             // or handle.
-            bool crossedZero = (m_lastBoltZ < lockZ - 0.002f && currentBoltZ >= lockZ - 0.015f);
+            bool crossedLockPoint = (m_lastBoltZ < lockZ - 0.002f && currentBoltZ >= lockZ - 0.015f);
             bool releasedLockSlam = (m_lastBoltLocked && !m_bolt.IsBoltLocked());
             bool activeSlam = (nearClip && (bzDelta > 0.001f || m_bolt.m_curBoltSpeed > 0.1f));
 
-            if (crossedZero || releasedLockSlam || activeSlam)
+            if (crossedLockPoint || releasedLockSlam || activeSlam)
             {
                 eject = true;
             }
@@ -292,7 +292,7 @@ public class ClosedBoltClipRemoval : MonoBehaviour
         // Fill is clamped to 0..1, and the capacity floored at 1 avoids division by zero. Example
         // with the defaults 1, 2 and 3: 2 of 5 rounds is 0.4, so t = 0.8 and the threshold is 1.8.
         // 4 of 5 is 0.8, so t = 0.6 and the threshold is 2.6.
-        float fillPercentage = Mathf.Clamp01((float)clip.m_numRounds / (float)Mathf.Max(1, clip.m_capacity));
+        float fillPercentage = Mathf.Clamp01((float)clip.m_numRounds / Mathf.Max(1, clip.m_capacity));
 
         if (fillPercentage <= 0.5f)
         {

@@ -529,7 +529,7 @@ public class Mauser1887Lifter : MonoBehaviour
         float boltLerp = Rifle.BoltLerp;
         // True when the handle is out of Forward and the bolt is at least MinOpenBoltLerpForLoad
         // back. It gates every hand and round interaction below.
-        bool boltIsClosed = (Rifle.CurBoltHandleState != BoltActionRifle_Handle.BoltActionHandleState.Forward) && (boltLerp >= MinOpenBoltLerpForLoad);
+        bool boltIsOpenForLoad = (Rifle.CurBoltHandleState != BoltActionRifle_Handle.BoltActionHandleState.Forward) && (boltLerp >= MinOpenBoltLerpForLoad);
 
         // 1. Lifter tripping at rear
         if (cutOff)
@@ -576,20 +576,20 @@ public class Mauser1887Lifter : MonoBehaviour
         // A held round counts only when all of these hold: the bolt is open enough, the rifle is
         // held, the other hand holds an unspent round of the rifle's RoundType, and that round
         // lies within SpoonApproachRadius of the push path.
-        if (boltIsClosed && secondaryHand != null && secondaryHand.CurrentInteractable != null)
+        if (boltIsOpenForLoad && secondaryHand != null && secondaryHand.CurrentInteractable != null)
         {
             if (secondaryHand.CurrentInteractable is FVRFireArmRound)
             {
                 heldProxyRound = (FVRFireArmRound)secondaryHand.CurrentInteractable;
                 if (heldProxyRound.RoundType == Rifle.RoundType && !heldProxyRound.IsSpent)
                 {
-                    float p, d;
-                    if (ProjectPointOntoSpoonPath(heldProxyRound.transform.position, out p, out d))
+                    float pushLerp, distToPath;
+                    if (ProjectPointOntoSpoonPath(heldProxyRound.transform.position, out pushLerp, out distToPath))
                     {
-                        if (d <= SpoonApproachRadius)
+                        if (distToPath <= SpoonApproachRadius)
                         {
                             handIsPushingWithRound = true;
-                            roundPushLerp = p;
+                            roundPushLerp = pushLerp;
                         }
                     }
                 }
@@ -696,7 +696,7 @@ public class Mauser1887Lifter : MonoBehaviour
         // These overrides run in order, so later ones win. A held round can only push deeper; a
         // hand grab replaces the value entirely, even with a shallower one; the post-load hold
         // forces full down over both.
-        if (boltIsClosed)
+        if (boltIsOpenForLoad)
         {
             // Physical hand-driven or projected round push depth
             if (handIsPushingWithRound)
@@ -741,7 +741,7 @@ public class Mauser1887Lifter : MonoBehaviour
 
             // The trigger follows the spoon's animated depth, not the round's projected depth. It
             // turns off as soon as the tube is full or a round has been extracted.
-            bool triggerShouldBeActive = boltIsClosed &&
+            bool triggerShouldBeActive = boltIsOpenForLoad &&
                                          spoonPastThreshold &&
                                          !Rifle.HasExtractedRound() &&
                                          !tubeIsFull;
